@@ -1,0 +1,144 @@
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using PELDEBEX.ServerCluster.Common;
+using PELDEBEX.ServerCluster.Depot;
+using PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao;
+using PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao;
+using PELDEBEX.Utils.Common;
+
+namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
+{
+    public class ShrinkToolsBiz : IShrinkTools
+    {
+        private static readonly ILogger logger = AppLogger.CreateLogger(MethodInfo.GetCurrentMethod()?.DeclaringType);
+        private readonly IDepotService depotService;
+        private readonly IItemDao itemDao;
+
+        private readonly ITransactionDao transcationDao;
+
+        public ShrinkToolsBiz(IItemDao itemDao, ITransactionDao transcationDao, IDepotService depotService)
+
+        {
+            this.itemDao = itemDao;
+            this.transcationDao = transcationDao;
+            this.depotService = depotService;
+        }
+
+        public void Shrink()
+        {
+            DoRollbackTransaction();
+
+            IList<ShrinkBinaryFile> binaryFiles;
+            using (new MeasureExecutionTime("Load shrinking binaries"))
+            {
+                binaryFiles = itemDao.GetShinkingBinaryFileIds();
+            }
+
+            var binaryFilesToDeleteDatabaseRecords = GetBinaryFileIdConvertToString(binaryFiles);
+            var transactionItems = GetTransactionItemsFromBinaryFiles(binaryFiles);
+
+            transcationDao.Add(transactionItems);
+
+            using (new MeasureExecutionTime("Delete shrinking binaries database record"))
+            {
+                itemDao.DeleteDatabaseRecord(binaryFilesToDeleteDatabaseRecords);
+            }
+
+            using (new MeasureExecutionTime("Delete shrinking binaries files"))
+            {
+                DoDeleteBinaryFiles(transactionItems);
+            }
+        }
+
+        private TransactionItem[] GetTransactionItemsFromBinaryFiles(ICollection<ShrinkBinaryFile> binaryFiles)
+        {
+            var transactionItems = new TransactionItem[binaryFiles.Count];
+            var index = 0;
+            foreach (var o in binaryFiles)
+            {
+                var depotPath = GetDepotPath(o.DepotId);
+                var binaryFileId = o.Id;
+                var fullPath = Path.Combine(depotPath, o.ObjectPath);
+                transactionItems[index] = new TransactionItem
+                                          {
+                                                  BinaryFileId = binaryFileId,
+                                                  FullPath = fullPath
+                                          };
+                index++;
+            }
+
+            return transactionItems;
+        }
+
+        private static IList<Guid> GetBinaryFileIdConvertToString(IEnumerable<ShrinkBinaryFile> binaryFiles)
+        {
+            return binaryFiles.Select(o => o.Id).ToList();
+        }
+
+        private static Guid[] GetBinaryFileId(ICollection<TransactionItem> transcationItems)
+        {
+            var binaryFileIds = new Guid[transcationItems.Count];
+
+            var index = 0;
+            foreach (var item in transcationItems)
+            {
+                binaryFileIds[index++] = item.BinaryFileId;
+            }
+
+            return binaryFileIds;
+        }
+
+        private void DoDeleteBinaryFiles(IEnumerable<TransactionItem> transactionItems)
+        {
+            foreach (var transcationItem in transactionItems)
+            {
+                try
+                {
+                    if (File.Exists(transcationItem.FullPath))
+                    {
+                        File.SetAttributes(transcationItem.FullPath, FileAttributes.Normal);
+                        File.Delete(transcationItem.FullPath);
+                    }
+
+                    transcationDao.Remove(transcationItem);
+                }
+                catch (Exception e)
+                {
+                    logger.LogError(e, "Can't delete file {transcationItemFullPath}", transcationItem.FullPath);
+                }
+            }
+        }
+
+        private string GetDepotPath(Guid depotId)
+        {
+            foreach (var depot in depotService.ListDepots())
+            {
+                if (depot.Id == depotId)
+                {
+                    return depot.PrimaryPath;
+                }
+            }
+
+            logger.LogDebug("Can't found the specificed depot, id {0}", depotId);
+            return string.Empty;
+        }
+
+        private void DoRollbackTransaction()
+        {
+            var translationItems = transcationDao.TransactionItems;
+            if (translationItems.Count > 0)
+            {
+                using (new MeasureExecutionTime("Remove shrunken database records"))
+                {
+                    var binaryFileIds = GetBinaryFileId(translationItems);
+                    itemDao.DeleteDatabaseRecord(binaryFileIds);
+                    DoDeleteBinaryFiles(translationItems);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using PELDEBEX.ServerCluster.Common;
+using PELDEBEX.ServerCluster.Database.Access.Database;
+using System.Transactions;
+
+namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
+{
+    public interface IItemDao
+    {
+        IList<ShrinkBinaryFile> GetShinkingBinaryFileIds();
+
+        void DeleteDatabaseRecord(IList<Guid> binaryFileIds);
+    }
+}

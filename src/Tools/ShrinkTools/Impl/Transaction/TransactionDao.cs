@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Transactions;
+using PELDEBEX.ServerCluster.Utils.Common;
+
+namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao
+{
+    public interface ITransactionDao
+    {
+        IList<TransactionItem> TransactionItems { get; }
+
+        void Add(TransactionItem[] transactionItems);
+        void Remove(TransactionItem transactionItem);
+    }
+}
