@@ -96,6 +96,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
 
         public void Start()
         {
+            new Thread(Shrink) { IsBackground = true }.Start();
         }
 
         private IEnumerable<string> GetDepotPaths()

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Transactions;
-using PELDEBEX.ServerCluster.Utils.Common;
 
 namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao
 {

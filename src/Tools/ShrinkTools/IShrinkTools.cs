@@ -1,0 +1,7 @@
+namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
+{
+    public interface IShrinkTools
+    {
+        void Shrink();
+    }
+}

@@ -1,0 +1,11 @@
+create table depots (Id text, PrimaryPath text);
+create table binaries (id text, DepotId text, ObjectPath text);
+create table icontant (ContentId text, BinarySizeId text);
+create table ictattachment (ictId text, AttachmentId text);
+create table ctndocument (CtnId text, ContentId text, ContentAttachmentId text);
+create table icalendar (OutlookDataFileId text, AppointmentSizeId text);
+create table ctntmap (CtnId text);
+create table ctncontat (CtnId text);
+create table ctnentity (id text, EntityCtnId text);
+create table dataflownode (Id text, DepotId text, ObjectPath text);
+create table integrityposts (DataFlowNodeId text, Type integer);
