@@ -1,9 +1,12 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 using PELDEBEX.ServerCluster.Depot;
+using PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao;
+using PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,6 +51,91 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.Tests
 
             Assert.False(Directory.Exists(Path.Combine(depotPath, "empty")));
             Assert.True(File.Exists(kept));
+        }
+
+        [Fact]
+        public void EmailShrinkDeletesUnreferencedBinariesInBatchesAndClearsTheirSizeIds()
+        {
+            var unreferenced = Enumerable.Range(0, 51).Select(_ => Guid.NewGuid()).ToList();
+            var unreferencedFiles = unreferenced.Select(id => AddBinary(id)).ToList();
+            var named = Guid.NewGuid();
+            var namedFile = AddBinary(named);
+            Sql($"insert into icontant values ('{named}', null)");
+            Sql($"insert into icontant values ('{Guid.NewGuid()}', '{unreferenced[0]}')");
+
+            Shrink(new EmailDao());
+
+            Assert.Equal(named.ToString(), Sql("select group_concat(id) from binaries"));
+            Assert.All(unreferencedFiles, file => Assert.False(File.Exists(file)));
+            Assert.True(File.Exists(namedFile));
+            Assert.Equal("0", Sql($"select BinarySizeId from icontant where ContentId != '{named}'"));
+            Assert.Empty(new TranactionDao(transactionFile).TransactionItems);
+        }
+
+        [Fact]
+        public void CalendarShrinkKeepsNamedBinariesAndDeletesEmptyDocuments()
+        {
+            var unreferenced = AddBinary(Guid.NewGuid());
+            Guid inDocument = Guid.NewGuid(), inCalendar = Guid.NewGuid();
+            var kept = new[] { AddBinary(inDocument), AddBinary(inCalendar) };
+            Sql($"insert into ctndocument values ('named', '{inDocument}', null)");
+            Sql($"insert into icalendar values ('{inCalendar}', null)");
+            Sql("insert into ctndocument values ('empty', null, null); insert into ctntmap values ('empty'); insert into ctncontat values ('empty')");
+
+            Shrink(new CalendarDao());
+
+            Assert.False(File.Exists(unreferenced));
+            Assert.All(kept, file => Assert.True(File.Exists(file)));
+            Assert.Equal(2L, Sql("select count(*) from binaries"));
+            Assert.Equal("named", Sql("select group_concat(CtnId) from ctndocument"));
+            Assert.Equal(0L, Sql("select (select count(*) from ctntmap) + (select count(*) from ctncontat)"));
+        }
+
+        [Fact]
+        public void CommentShrinkDeletesDataFlowNodesWithoutPosts()
+        {
+            Guid orphan = Guid.NewGuid(), posted = Guid.NewGuid();
+            var orphanFile = AddBinary(orphan, "binaries", "dataflownode");
+            var postedFile = AddBinary(posted, "binaries", "dataflownode");
+            Sql($"insert into integrityposts values ('{posted}', 1)");
+
+            Shrink(new CommentDao());
+
+            Assert.False(File.Exists(orphanFile));
+            Assert.True(File.Exists(postedFile));
+            Assert.Equal(posted.ToString(), Sql("select group_concat(id) from binaries"));
+        }
+
+        [Fact]
+        public void ShrinkFirstFinishesTheCutShortPassInTheTransactionFile()
+        {
+            var id = Guid.NewGuid();
+            var file = AddBinary(id);
+            Sql($"insert into icontant values ('{id}', null)");
+            new TranactionDao(transactionFile).Add(new[] { new TransactionItem(id, file) });
+
+            Shrink(new EmailDao());
+
+            Assert.False(File.Exists(file));
+            Assert.Equal(0L, Sql("select count(*) from binaries"));
+            Assert.Empty(new TranactionDao(transactionFile).TransactionItems);
+        }
+
+        private void Shrink(IItemDao itemDao)
+        {
+            new ShrinkToolsBiz(itemDao, new TranactionDao(transactionFile), new DepotService()).Shrink();
+        }
+
+        // A file in the depot at {id}/file.bin, and a row (id, DepotId, ObjectPath) for it in each table.
+        private string AddBinary(Guid id, params string[] tables)
+        {
+            var objectPath = id + "/file.bin";
+            foreach (var table in tables.DefaultIfEmpty("binaries"))
+            {
+                Sql($"insert into {table} values ('{id}', '{depotId}', '{objectPath}')");
+            }
+
+            return AddFile(objectPath);
         }
 
         private string AddFile(string objectPath)

@@ -3,7 +3,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
     public class CalendarDao : ItemDao
     {
         protected override string GetShrinkingBinaryFileIdsQueries =>
-                @"select bf.id
+                @"select bf.id, bf.DepotId, bf.ObjectPath
                   from binaries bf
                   left join ctndocument cd on bf.id in (cd.ContentId, cd.ContentAttachmentId)
                   left join icalendar ic on bf.id in (ic.OutlookDataFileId, ic.AppointmentSizeId)

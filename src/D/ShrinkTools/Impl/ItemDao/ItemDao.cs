@@ -74,7 +74,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
             for (var binaryFileIdIndex = index; binaryFileIdIndex < count && binaryFileIdIndex < binaryFileIds.Count; binaryFileIdIndex++)
             {
                 var binaryFileId = binaryFileIds[binaryFileIdIndex];
-                sb.Append(binaryFileId);
+                sb.Append($"'{binaryFileId}'");
                 sb.Append(",");
             }
 
