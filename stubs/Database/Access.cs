@@ -30,11 +30,6 @@ namespace PELDEBEX.ServerCluster.Database
         {
             using var command = NewCommand(query);
             command.CommandTimeout = timeoutSeconds;
-            foreach (var parameter in parameters?.GetType().GetProperties() ?? [])
-            {
-                command.Parameters.AddWithValue("@" + parameter.Name, parameter.GetValue(parameters) ?? DBNull.Value);
-            }
-
             var rows = new List<T>();
             using var reader = command.ExecuteReader();
             while (reader.Read())
