@@ -54,6 +54,28 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.Tests
         }
 
         [Fact]
+        public void StartedManagerWithoutIntervalSettingWaitsTheDefaultIntervalAfterAPass()
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            config.AppSettings.Settings.Remove("IntervalInHours");
+            config.Save();
+            ConfigurationManager.RefreshSection("appSettings");
+            try
+            {
+                StartedManagerRemovesEmptyDepotFoldersAndKeepsOnesWithFiles();
+                Directory.CreateDirectory(Path.Combine(depotPath, "later"));
+                Thread.Sleep(1000);
+                Assert.True(Directory.Exists(Path.Combine(depotPath, "later")));
+            }
+            finally
+            {
+                config.AppSettings.Settings.Add("IntervalInHours", "1");
+                config.Save();
+                ConfigurationManager.RefreshSection("appSettings");
+            }
+        }
+
+        [Fact]
         public void EmailShrinkDeletesUnreferencedBinariesInBatchesAndClearsTheirSizeIds()
         {
             var unreferenced = Enumerable.Range(0, 51).Select(_ => Guid.NewGuid()).ToList();
@@ -119,6 +141,19 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.Tests
             Assert.False(File.Exists(file));
             Assert.Equal(0L, Sql("select count(*) from binaries"));
             Assert.Empty(new TranactionDao(transactionFile).TransactionItems);
+        }
+
+        [Fact]
+        public void ShrinkLeavesATransactionFileItCannotParseAndItsBinariesAlone()
+        {
+            var file = AddBinary(Guid.NewGuid());
+            File.WriteAllText(transactionFile, "[{\"BinaryFileId\":");
+
+            Assert.ThrowsAny<Exception>(() => Shrink(new EmailDao()));
+
+            Assert.Equal("[{\"BinaryFileId\":", File.ReadAllText(transactionFile));
+            Assert.True(File.Exists(file));
+            Assert.Equal(1L, Sql("select count(*) from binaries"));
         }
 
         private void Shrink(IItemDao itemDao)

@@ -25,7 +25,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
             this.depotService = depotService;
             try
             {
-                intervalInHours = Convert.ToInt32(ConfigurationManager.AppSettings["IntervalInHours"]);
+                intervalInHours = int.Parse(ConfigurationManager.AppSettings["IntervalInHours"]);
             }
             catch (Exception e)
             {

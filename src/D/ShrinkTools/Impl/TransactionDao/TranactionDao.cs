@@ -55,6 +55,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao
                 catch (Exception e)
                 {
                     logger.LogError(e, "Can't parse file to TransactionItem");
+                    throw;
                 }
             }
 
