@@ -18,13 +18,13 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
         private readonly IDepotService depotService;
         private readonly IItemDao itemDao;
 
-        private readonly ITransactionDao transcationDao;
+        private readonly ITransactionDao transactionDao;
 
-        public ShrinkToolsBiz(IItemDao itemDao, ITransactionDao transcationDao, IDepotService depotService)
+        public ShrinkToolsBiz(IItemDao itemDao, ITransactionDao transactionDao, IDepotService depotService)
 
         {
             this.itemDao = itemDao;
-            this.transcationDao = transcationDao;
+            this.transactionDao = transactionDao;
             this.depotService = depotService;
         }
 
@@ -35,13 +35,13 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
             IList<ShrinkBinaryFile> binaryFiles;
             using (new MeasureExecutionTime("Load shrinking binaries"))
             {
-                binaryFiles = itemDao.GetShinkingBinaryFileIds();
+                binaryFiles = itemDao.GetShrinkingBinaryFileIds();
             }
 
             var binaryFilesToDeleteDatabaseRecords = GetBinaryFileIdConvertToString(binaryFiles);
             var transactionItems = GetTransactionItemsFromBinaryFiles(binaryFiles);
 
-            transcationDao.Add(transactionItems);
+            transactionDao.Add(transactionItems);
 
             using (new MeasureExecutionTime("Delete shrinking binaries database record"))
             {
@@ -79,12 +79,12 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
             return binaryFiles.Select(o => o.Id).ToList();
         }
 
-        private static Guid[] GetBinaryFileId(ICollection<TransactionItem> transcationItems)
+        private static Guid[] GetBinaryFileId(ICollection<TransactionItem> transactionItems)
         {
-            var binaryFileIds = new Guid[transcationItems.Count];
+            var binaryFileIds = new Guid[transactionItems.Count];
 
             var index = 0;
-            foreach (var item in transcationItems)
+            foreach (var item in transactionItems)
             {
                 binaryFileIds[index++] = item.BinaryFileId;
             }
@@ -94,21 +94,21 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
 
         private void DoDeleteBinaryFiles(IEnumerable<TransactionItem> transactionItems)
         {
-            foreach (var transcationItem in transactionItems)
+            foreach (var transactionItem in transactionItems)
             {
                 try
                 {
-                    if (File.Exists(transcationItem.FullPath))
+                    if (File.Exists(transactionItem.FullPath))
                     {
-                        File.SetAttributes(transcationItem.FullPath, FileAttributes.Normal);
-                        File.Delete(transcationItem.FullPath);
+                        File.SetAttributes(transactionItem.FullPath, FileAttributes.Normal);
+                        File.Delete(transactionItem.FullPath);
                     }
 
-                    transcationDao.Remove(transcationItem);
+                    transactionDao.Remove(transactionItem);
                 }
                 catch (Exception e)
                 {
-                    logger.LogError(e, "Can't delete file {transcationItemFullPath}", transcationItem.FullPath);
+                    logger.LogError(e, "Can't delete file {transcationItemFullPath}", transactionItem.FullPath);
                 }
             }
         }
@@ -129,14 +129,14 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
 
         private void DoRollbackTransaction()
         {
-            var translationItems = transcationDao.TransactionItems;
-            if (translationItems.Count > 0)
+            var transactionItems = transactionDao.TransactionItems;
+            if (transactionItems.Count > 0)
             {
                 using (new MeasureExecutionTime("Remove shrunken database records"))
                 {
-                    var binaryFileIds = GetBinaryFileId(translationItems);
+                    var binaryFileIds = GetBinaryFileId(transactionItems);
                     itemDao.DeleteDatabaseRecord(binaryFileIds);
-                    DoDeleteBinaryFiles(translationItems);
+                    DoDeleteBinaryFiles(transactionItems);
                 }
             }
         }

@@ -35,13 +35,13 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
 
             shrinkTools = new IShrinkTools[5];
 
-            var transactionDao = new TranactionDao("ShrinkTools.Email.Json");
+            var transactionDao = new TransactionDao.TransactionDao("ShrinkTools.Email.Json");
             shrinkTools[0] = new ShrinkToolsBiz(new EmailDao(), transactionDao, depotService);
 
-            transactionDao = new TranactionDao("ShrinkTools.Calendar.Json");
+            transactionDao = new TransactionDao.TransactionDao("ShrinkTools.Calendar.Json");
             shrinkTools[1] = new ShrinkToolsBiz(new CalendarDao(), transactionDao, depotService);
 
-            transactionDao = new TranactionDao("ShrinkTools.Comment.Json");
+            transactionDao = new TransactionDao.TransactionDao("ShrinkTools.Comment.Json");
             shrinkTools[2] = new ShrinkToolsBiz(new CommentDao(), transactionDao, depotService);
         }
 

@@ -7,7 +7,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
 {
     public interface IItemDao
     {
-        IList<ShrinkBinaryFile> GetShinkingBinaryFileIds();
+        IList<ShrinkBinaryFile> GetShrinkingBinaryFileIds();
 
         void DeleteDatabaseRecord(IList<Guid> binaryFileIds);
     }

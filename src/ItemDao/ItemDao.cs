@@ -13,7 +13,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
         protected abstract string GetShrinkingBinaryFileIdsQueries { get; }
         protected abstract string[] ShrinkDatabaseQueries { get; }
 
-        public virtual IList<ShrinkBinaryFile> GetShinkingBinaryFileIds()
+        public virtual IList<ShrinkBinaryFile> GetShrinkingBinaryFileIds()
         {
             using (var daAccess = Access.NewAccess("Default"))
             {

@@ -91,7 +91,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.Tests
             Assert.All(unreferencedFiles, file => Assert.False(File.Exists(file)));
             Assert.True(File.Exists(namedFile));
             Assert.Equal("0", Sql($"select BinarySizeId from icontant where ContentId != '{named}'"));
-            Assert.Empty(new TranactionDao(transactionFile).TransactionItems);
+            Assert.Empty(new TransactionDao.TransactionDao(transactionFile).TransactionItems);
         }
 
         [Fact]
@@ -134,13 +134,13 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.Tests
             var id = Guid.NewGuid();
             var file = AddBinary(id);
             Sql($"insert into icontant values ('{id}', null)");
-            new TranactionDao(transactionFile).Add(new[] { new TransactionItem(id, file) });
+            new TransactionDao.TransactionDao(transactionFile).Add(new[] { new TransactionItem(id, file) });
 
             Shrink(new EmailDao());
 
             Assert.False(File.Exists(file));
             Assert.Equal(0L, Sql("select count(*) from binaries"));
-            Assert.Empty(new TranactionDao(transactionFile).TransactionItems);
+            Assert.Empty(new TransactionDao.TransactionDao(transactionFile).TransactionItems);
         }
 
         [Fact]
@@ -158,7 +158,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.Tests
 
         private void Shrink(IItemDao itemDao)
         {
-            new ShrinkToolsBiz(itemDao, new TranactionDao(transactionFile), new DepotService()).Shrink();
+            new ShrinkToolsBiz(itemDao, new TransactionDao.TransactionDao(transactionFile), new DepotService()).Shrink();
         }
 
         // A file in the depot at {id}/file.bin, and a row (id, DepotId, ObjectPath) for it in each table.

@@ -8,13 +8,13 @@ using PELDEBEX.Utils.Json;
 
 namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao
 {
-    public class TranactionDao : ITransactionDao
+    public class TransactionDao : ITransactionDao
     {
         private static readonly ILogger logger = AppLogger.CreateLogger(MethodInfo.GetCurrentMethod()?.DeclaringType);
         private readonly string jsonFile;
         private IList<TransactionItem> transactionItems;
 
-        public TranactionDao(string transactionFile)
+        public TransactionDao(string transactionFile)
         {
             jsonFile = transactionFile;
         }
