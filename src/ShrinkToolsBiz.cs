@@ -38,7 +38,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
                 binaryFiles = itemDao.GetShrinkingBinaryFileIds();
             }
 
-            var binaryFilesToDeleteDatabaseRecords = GetBinaryFileIdConvertToString(binaryFiles);
+            var binaryFilesToDeleteDatabaseRecords = GetBinaryFileIds(binaryFiles);
             var transactionItems = GetTransactionItemsFromBinaryFiles(binaryFiles);
 
             transactionDao.Add(transactionItems);
@@ -58,11 +58,11 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
         {
             var transactionItems = new TransactionItem[binaryFiles.Count];
             var index = 0;
-            foreach (var o in binaryFiles)
+            foreach (var binaryFile in binaryFiles)
             {
-                var depotPath = GetDepotPath(o.DepotId);
-                var binaryFileId = o.Id;
-                var fullPath = Path.Combine(depotPath, o.ObjectPath);
+                var depotPath = GetDepotPath(binaryFile.DepotId);
+                var binaryFileId = binaryFile.Id;
+                var fullPath = Path.Combine(depotPath, binaryFile.ObjectPath);
                 transactionItems[index] = new TransactionItem
                                           {
                                                   BinaryFileId = binaryFileId,
@@ -74,12 +74,12 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
             return transactionItems;
         }
 
-        private static IList<Guid> GetBinaryFileIdConvertToString(IEnumerable<ShrinkBinaryFile> binaryFiles)
+        private static IList<Guid> GetBinaryFileIds(IEnumerable<ShrinkBinaryFile> binaryFiles)
         {
             return binaryFiles.Select(o => o.Id).ToList();
         }
 
-        private static Guid[] GetBinaryFileId(ICollection<TransactionItem> transactionItems)
+        private static Guid[] GetBinaryFileIds(ICollection<TransactionItem> transactionItems)
         {
             var binaryFileIds = new Guid[transactionItems.Count];
 
@@ -134,7 +134,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
             {
                 using (new MeasureExecutionTime("Remove shrunken database records"))
                 {
-                    var binaryFileIds = GetBinaryFileId(transactionItems);
+                    var binaryFileIds = GetBinaryFileIds(transactionItems);
                     itemDao.DeleteDatabaseRecord(binaryFileIds);
                     DoDeleteBinaryFiles(transactionItems);
                 }

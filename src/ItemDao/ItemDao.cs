@@ -67,11 +67,11 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
             return groupIds;
         }
 
-        internal static string BuildIdList(IList<Guid> binaryFileIds, int index, int count)
+        internal static string BuildIdList(IList<Guid> binaryFileIds, int startIndex, int endIndex)
         {
             var sb = new StringBuilder();
             sb.Append("(");
-            for (var binaryFileIdIndex = index; binaryFileIdIndex < count && binaryFileIdIndex < binaryFileIds.Count; binaryFileIdIndex++)
+            for (var binaryFileIdIndex = startIndex; binaryFileIdIndex < endIndex && binaryFileIdIndex < binaryFileIds.Count; binaryFileIdIndex++)
             {
                 var binaryFileId = binaryFileIds[binaryFileIdIndex];
                 sb.Append($"'{binaryFileId}'");
