@@ -60,13 +60,10 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
             var index = 0;
             foreach (var binaryFile in binaryFiles)
             {
-                var depotPath = GetDepotPath(binaryFile.DepotId);
-                var binaryFileId = binaryFile.Id;
-                var fullPath = Path.Combine(depotPath, binaryFile.ObjectPath);
                 transactionItems[index] = new TransactionItem
                                           {
-                                                  BinaryFileId = binaryFileId,
-                                                  FullPath = fullPath
+                                                  BinaryFileId = binaryFile.Id,
+                                                  FullPath = Path.Combine(GetDepotPath(binaryFile.DepotId), binaryFile.ObjectPath)
                                           };
                 index++;
             }

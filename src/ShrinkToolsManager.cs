@@ -35,14 +35,9 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools
 
             shrinkTools = new IShrinkTools[5];
 
-            var transactionDao = new TransactionDao.TransactionDao("ShrinkTools.Email.Json");
-            shrinkTools[0] = new ShrinkToolsBiz(new EmailDao(), transactionDao, depotService);
-
-            transactionDao = new TransactionDao.TransactionDao("ShrinkTools.Calendar.Json");
-            shrinkTools[1] = new ShrinkToolsBiz(new CalendarDao(), transactionDao, depotService);
-
-            transactionDao = new TransactionDao.TransactionDao("ShrinkTools.Comment.Json");
-            shrinkTools[2] = new ShrinkToolsBiz(new CommentDao(), transactionDao, depotService);
+            shrinkTools[0] = new ShrinkToolsBiz(new EmailDao(), new TransactionDao.TransactionDao("ShrinkTools.Email.Json"), depotService);
+            shrinkTools[1] = new ShrinkToolsBiz(new CalendarDao(), new TransactionDao.TransactionDao("ShrinkTools.Calendar.Json"), depotService);
+            shrinkTools[2] = new ShrinkToolsBiz(new CommentDao(), new TransactionDao.TransactionDao("ShrinkTools.Comment.Json"), depotService);
         }
 
         public void Shrink()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PELDEBEX.ServerCluster.Common;
-using System.Transactions;
 
 namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
 {

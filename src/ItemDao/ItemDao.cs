@@ -73,8 +73,7 @@ namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.ItemDao
             sb.Append("(");
             for (var binaryFileIdIndex = startIndex; binaryFileIdIndex < endIndex && binaryFileIdIndex < binaryFileIds.Count; binaryFileIdIndex++)
             {
-                var binaryFileId = binaryFileIds[binaryFileIdIndex];
-                sb.Append($"'{binaryFileId}'");
+                sb.Append($"'{binaryFileIds[binaryFileIdIndex]}'");
                 sb.Append(",");
             }
 

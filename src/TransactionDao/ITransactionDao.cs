@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Transactions;
 
 namespace PELDEBEX.ServerCluster.Personal.ShrinkTools.TransactionDao
 {
